@@ -97,6 +97,17 @@ public partial class NumericValues
         }
     }
 
+    private sealed partial class EnumValue
+    {
+        private Enum enumValue;
+        private ValueBase inner;
+        
+        public EnumValue(Enum value)
+        {
+            this.SetObject(value);
+        }
+    }
+
     private sealed class CharValue : StackValue
     {
         private char character;
@@ -257,6 +268,14 @@ public partial class NumericValues
             // The flags replace any tag the new cell had; the source's tag is not carried over.
             result.SetTag(flags);
             return result;
+        }
+    }
+
+    private sealed partial class Accessor
+    {
+        public Accessor(ushort value)
+        {
+            this.number = value;
         }
     }
 
@@ -490,6 +509,118 @@ public partial class NumericValues
         }
     }
 
+    private abstract class ValueBase : StackValue
+    {
+        /// <summary>
+        /// The enum's own number: an Int32Value for enums over int or narrower, an Int64Value
+        /// for uint, long and ulong, where a ulong keeps its bits.
+        /// </summary>
+        public static ValueBase FromEnum(Enum value)
+        {
+            switch (value.GetTypeCode())
+            {
+                case TypeCode.UInt32:
+                    return new Int64Value(Convert.ToUInt32(value));
+                case TypeCode.Int64:
+                    return new Int64Value(Convert.ToInt64(value));
+                case TypeCode.UInt64:
+                    return new Int64Value((long)Convert.ToUInt64(value));
+                default:
+                    return new Int32Value(Convert.ToInt32(value));
+            }
+        }
+        
+        public override byte ToByte()
+        {
+            return (byte)this.ToInt64();
+        }
+        
+        public override sbyte ToSByte()
+        {
+            return (sbyte)this.ToInt64();
+        }
+        
+        public override short ToInt16()
+        {
+            return (short)this.ToInt64();
+        }
+        
+        public override ushort ToUInt16()
+        {
+            return (ushort)this.ToInt64();
+        }
+        
+        public override uint ToUInt32()
+        {
+            return (uint)this.ToInt64();
+        }
+        
+        public override ulong ToUInt64()
+        {
+            return (ulong)this.ToInt64();
+        }
+    }
+
+    private sealed class Int32Value : ValueBase
+    {
+        private int intValue;
+        
+        public Int32Value(int value)
+        {
+            this.intValue = value;
+        }
+        
+        public override object GetObject()
+        {
+            return this.intValue;
+        }
+        
+        public override void SetObject(object value)
+        {
+            this.intValue = Convert.ToInt32(value);
+        }
+        
+        public override StackValue CloneValue()
+        {
+            return new Int32Value(this.intValue);
+        }
+        
+        public override Type GetValueType()
+        {
+            return typeof(int);
+        }
+    }
+
+    private sealed class Int64Value : ValueBase
+    {
+        private long longValue;
+        
+        public Int64Value(long value)
+        {
+            this.longValue = value;
+        }
+        
+        public override object GetObject()
+        {
+            return this.longValue;
+        }
+        
+        public override void SetObject(object value)
+        {
+            this.longValue = Convert.ToInt64(value);
+        }
+        
+        public override StackValue CloneValue()
+        {
+            return new Int64Value(this.longValue);
+        }
+        
+        public override Type GetValueType()
+        {
+            return typeof(long);
+        }
+    }
+
     private abstract class CursorBase
     {
         public abstract void SetIndex(int index);
@@ -505,6 +636,13 @@ public partial class NumericValues
         private int count;
         private List<Operand> entries;
         private int offset;
+        
+        public EntryList(int offset, int count)
+        {
+            this.offset = offset;
+            this.count = count;
+            this.entries = new List<Operand>();
+        }
         
         public List<Operand> GetEntries()
         {
@@ -545,10 +683,44 @@ public partial class NumericValues
         }
     }
 
+    private sealed class Operand
+    {
+        private byte value;
+        private int position;
+        private int length;
+        
+        public Operand(byte value, int position, int length)
+        {
+            this.value = value;
+            this.position = position;
+            this.length = length;
+        }
+        
+        public byte GetValue()
+        {
+            return this.value;
+        }
+        
+        public int GetPosition()
+        {
+            return this.position;
+        }
+        
+        public int GetLength()
+        {
+            return this.length;
+        }
+    }
+
     private sealed class ByteReader
     {
         private int position;
         private byte[] buffer;
+        
+        public ByteReader(byte[] buffer)
+        {
+            this.buffer = buffer;
+        }
         
         /// <summary>
         /// Position is advanced before indexing. A read past the end therefore throws, but leaves
@@ -662,6 +834,24 @@ public partial class NumericValues
         public override object GetObject()
         {
             return this.shortValue;
+        }
+    }
+
+    private sealed partial class Int16Value
+    {
+        public Int16Value(short value)
+        {
+            this.shortValue = value;
+        }
+        
+        public override void SetObject(object value)
+        {
+            this.shortValue = Convert.ToInt16(value);
+        }
+        
+        public override StackValue CloneValue()
+        {
+            return new Int16Value(this.shortValue);
         }
     }
 }
