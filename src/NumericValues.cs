@@ -288,7 +288,7 @@ public partial class NumericValues
         private int tag;
         
         public abstract object GetObject();
-        public abstract void SetObject(object p0);
+        public abstract void SetObject(object value);
         public abstract StackValue CloneValue();
         
         public virtual void SetTag(int value)
