@@ -137,8 +137,7 @@ public partial class NumericValues
         /// </summary>
         public override ValueBase ToNumeric()
         {
-            int value = this.ToInt32();
-            return new Int32Value(value);
+            return new Int32Value(this.ToInt32());
         }
         
         public override uint ToUInt32()
@@ -158,8 +157,7 @@ public partial class NumericValues
         
         public override StackValue CloneValue()
         {
-            char value = this.character;
-            return new CharValue(value);
+            return new CharValue(this.character);
         }
         
         public override sbyte ToSByte()
@@ -189,8 +187,7 @@ public partial class NumericValues
         
         public override ValueBase ToNumeric()
         {
-            int value = this.ToInt32();
-            return new Int32Value(value);
+            return new Int32Value(this.ToInt32());
         }
         
         public override object GetObject()
@@ -309,25 +306,21 @@ public partial class NumericValues
         {
             object obj = this.GetObject();
             Type type = (obj == null) ? null : obj.GetType();
-            Type typeFromHandle = typeof(nuint);
-            if (type == typeFromHandle)
+            if (type == typeof(nuint))
             {
-                object obj2 = obj;
-                return (nuint)obj2;
+                return (nuint)obj;
             }
             throw new InvalidOperationException();
         }
         
         public virtual ushort ToUInt16()
         {
-            StackValue value = this;
-            return Convert.ToUInt16(value.GetObject());
+            return Convert.ToUInt16(this.GetObject());
         }
         
         public virtual byte ToByte()
         {
-            object obj = this.GetObject();
-            return Convert.ToByte(obj);
+            return Convert.ToByte(this.GetObject());
         }
         
         /// <summary>
@@ -340,9 +333,7 @@ public partial class NumericValues
             object obj = this.GetObject();
             if (obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive)
             {
-                IntPtr intPtr = this.ToNInt();
-                Type declaringType = field.DeclaringType;
-                obj = Marshal.PtrToStructure(intPtr, declaringType);
+                obj = Marshal.PtrToStructure(this.ToNInt(), field.DeclaringType);
             }
             return field.GetValue(obj);
         }
@@ -382,8 +373,7 @@ public partial class NumericValues
         {
             object obj = this.GetObject();
             Type type = (obj == null) ? null : obj.GetType();
-            Type typeFromHandle = typeof(nint);
-            if (type == typeFromHandle)
+            if (type == typeof(nint))
             {
                 return (nint)obj;
             }
@@ -392,14 +382,12 @@ public partial class NumericValues
         
         public virtual ulong ToUInt64()
         {
-            StackValue value = this;
-            return Convert.ToUInt64(value.GetObject());
+            return Convert.ToUInt64(this.GetObject());
         }
         
         public virtual float ToSingle()
         {
-            StackValue value = this;
-            return Convert.ToSingle(value.GetObject());
+            return Convert.ToSingle(this.GetObject());
         }
         
         public virtual int GetTag()
@@ -414,8 +402,7 @@ public partial class NumericValues
         
         public virtual short ToInt16()
         {
-            object obj = this.GetObject();
-            return Convert.ToInt16(obj);
+            return Convert.ToInt16(this.GetObject());
         }
         
         public virtual void SetFieldValue(FieldInfo field, object value)
@@ -423,9 +410,7 @@ public partial class NumericValues
             object obj = this.GetObject();
             if (obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive)
             {
-                IntPtr intPtr = this.ToNInt();
-                Type declaringType = field.DeclaringType;
-                obj = Marshal.PtrToStructure(intPtr, declaringType);
+                obj = Marshal.PtrToStructure(this.ToNInt(), field.DeclaringType);
             }
             // On a boxed struct, SetValue changes only the box. The box must therefore be stored
             // back through SetObject, while a reference-type target is changed in place.
@@ -444,8 +429,7 @@ public partial class NumericValues
         
         public virtual int ToInt32()
         {
-            object obj = this.GetObject();
-            return Convert.ToInt32(obj);
+            return Convert.ToInt32(this.GetObject());
         }
         
         /// <summary>
@@ -463,9 +447,7 @@ public partial class NumericValues
         
         public virtual sbyte ToSByte()
         {
-            StackValue value = this;
-            object obj = value.GetObject();
-            return Convert.ToSByte(obj);
+            return Convert.ToSByte(this.GetObject());
         }
         
         public virtual ValueBase ToNumeric()
@@ -480,9 +462,7 @@ public partial class NumericValues
         
         public virtual bool ToBoolean()
         {
-            StackValue value = this;
-            object obj = value.GetObject();
-            return Convert.ToBoolean(obj);
+            return Convert.ToBoolean(this.GetObject());
         }
         
         /// <summary>
@@ -728,9 +708,7 @@ public partial class NumericValues
         /// </summary>
         public byte ReadByte()
         {
-            int index = this.position;
-            this.position = index + 1;
-            return this.buffer[index];
+            return this.buffer[this.position++];
         }
         
         /// <summary>
@@ -822,8 +800,7 @@ public partial class NumericValues
         
         public override ValueBase ToNumeric()
         {
-            int value = this.ToInt32();
-            return new Int32Value(value);
+            return new Int32Value(this.ToInt32());
         }
         
         public override Type GetValueType()
