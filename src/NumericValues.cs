@@ -142,7 +142,7 @@ public partial class NumericValues
         
         public override uint ToUInt32()
         {
-            return (uint)this.character;
+            return this.character;
         }
         
         public override byte ToByte()
@@ -152,7 +152,7 @@ public partial class NumericValues
         
         public override int ToInt32()
         {
-            return (int)this.character;
+            return this.character;
         }
         
         public override StackValue CloneValue()
@@ -167,7 +167,7 @@ public partial class NumericValues
         
         public override ushort ToUInt16()
         {
-            return (ushort)this.character;
+            return this.character;
         }
         
         public CharValue(char value)
@@ -197,7 +197,7 @@ public partial class NumericValues
         
         public override int ToInt32()
         {
-            return (int)this.number;
+            return this.number;
         }
         
         public override void SetObject(object value)
@@ -230,7 +230,7 @@ public partial class NumericValues
         
         public override uint ToUInt32()
         {
-            return (uint)this.number;
+            return this.number;
         }
         
         /// <summary>
