@@ -252,12 +252,12 @@ public partial class NumericValues
             int flags = 0;
             if ((source.GetTag() & 1) != 0)
             {
-                if (value > 65535UL)
+                if (value > ushort.MaxValue)
                 {
                     flags |= 4;
                 }
             }
-            else if (value > 32767UL)
+            else if (value > (ulong)short.MaxValue)
             {
                 flags |= 4;
             }
