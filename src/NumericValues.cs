@@ -410,7 +410,11 @@ public partial class NumericValues
             object obj = this.GetObject();
             if (obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive)
             {
+                // A struct read from the cell's address is written back there once changed.
                 obj = Marshal.PtrToStructure(this.ToNInt(), field.DeclaringType);
+                field.SetValue(obj, value);
+                Marshal.StructureToPtr(obj, this.ToNInt(), false);
+                return;
             }
             // On a boxed struct, SetValue changes only the box. The box must therefore be stored
             // back through SetObject, while a reference-type target is changed in place.

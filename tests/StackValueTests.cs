@@ -73,14 +73,18 @@ public partial class NumericValues
         }
         
         [Fact]
-        public void GetFieldValueReadsAStructAtAnAddress()
+        public void FieldAccessReachesAStructAtAnAddress()
         {
             FieldInfo field = typeof(Point).GetField("Y");
             IntPtr address = Marshal.AllocHGlobal(Marshal.SizeOf<Point>());
             try
             {
                 Marshal.StructureToPtr(new Point { X = 3, Y = 4 }, address, false);
-                Assert.Equal(4, new TestCell<nint>(address).GetFieldValue(field));
+                TestCell<nint> cell = new TestCell<nint>(address);
+                Assert.Equal(4, cell.GetFieldValue(field));
+                cell.SetFieldValue(field, 7);
+                Assert.Equal(address, cell.GetObject());
+                Assert.Equal(7, Marshal.PtrToStructure<Point>(address).Y);
                 Assert.Throws<InvalidOperationException>(() => new TestCell<long>(address).GetFieldValue(field));
             }
             finally
